@@ -35,6 +35,34 @@ namespace Torritix.TechHub.Plugins
         ClockPRocessor = 7,
     }
 
+    public enum NvGpuUtilizationDomainId
+    {
+        Graphics = 0,
+        FrameBuffer = 1,
+        VideoEngine = 2,
+        Bus = 3,
+    }
+
+    public enum NvStatus
+    {
+        OK = 0,
+        NoImplementation = -3,
+        NvidiaDeviceNotFound = -6,
+        EndEnumeration = -7,
+        IncompatibleStructVersion = -9,
+    }
+
+    public enum NvThermalController
+    {
+        GpuInternal = 1,
+    }
+
+    public enum NvThermalTarget
+    {
+        Gpu = 1,
+        All = 15,
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
     public struct NvClocks
     {
@@ -215,5 +243,19 @@ namespace Torritix.TechHub.Plugins
         public uint DefaultMaxTemp;
         public uint CurrentTemp;
         public NvThermalTarget Target;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    public struct NvUtilizationDomain
+    {
+        public bool Present;
+        public uint Percentage;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    public struct NvUtilizationDomainEx
+    {
+        public bool Present;
+        public uint Percentage;
     }
 }
