@@ -49,7 +49,6 @@ namespace Torritix.TechHub.Plugins
         NoImplementation = -3,
         NvidiaDeviceNotFound = -6,
         EndEnumeration = -7,
-        IncompatibleStructVersion = -9,
     }
 
     public enum NvThermalController
@@ -59,7 +58,6 @@ namespace Torritix.TechHub.Plugins
 
     public enum NvThermalTarget
     {
-        Gpu = 1,
         All = 15,
     }
 
