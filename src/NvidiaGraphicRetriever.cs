@@ -209,9 +209,9 @@ namespace Torritix.TechHub.Plugins
                     };
                     if (_nvapi.NvAPI_GPU_GetAllClocks != null && _nvapi.NvAPI_GPU_GetAllClocks(physicalGPUHandles[i], ref nvClocks) == NvStatus.OK)
                     {
-                        // When slot 30 is nonzero, the current graphics clock is reported as 0
-                        // rather than slot 0.
-                        value.CurrentGpuFrequencyInKhz = nvClocks.Clock[30] != 0 ? 0 : nvClocks.Clock[0];
+                        // A nonzero slot 30 holds the boosted graphics clock at twice its kHz and
+                        // takes the place of slot 0.
+                        value.CurrentGpuFrequencyInKhz = nvClocks.Clock[30] != 0 ? nvClocks.Clock[30] / 2 : nvClocks.Clock[0];
                         value.CurrentMemoryFrequencyInKhz = nvClocks.Clock[8];
                     }
 
