@@ -111,7 +111,7 @@ namespace Torritix.TechHub.Plugins
         {
             // Reads the first cooler's level through NvAPI_GPU_GetCoolerSettings; returns null
             // when the entry point is missing, the call fails, or no cooler is reported.
-            uint? GetCoolerInfoFromClientFanCoolersGetStatus(NvPhysicalGpuHandle handle)
+            uint? GetCoolerInfoFromGetCoolerSettings(NvPhysicalGpuHandle handle)
             {
                 var coolerSetting = new NvGPUCoolerSettings
                 {
@@ -133,7 +133,7 @@ namespace Torritix.TechHub.Plugins
 
             // Reads the first item's level through NvAPI_GPU_ClientFanCoolersGetStatus; returns
             // null on any failure so the caller can try the other API.
-            uint? GetCoolerInfoFromGetCoolerSettings(NvPhysicalGpuHandle handle)
+            uint? GetCoolerInfoFromClientFanCoolersGetStatus(NvPhysicalGpuHandle handle)
             {
                 var fanCoolersStatus = new NvFanCoolersStatus
                 {
@@ -252,7 +252,7 @@ namespace Torritix.TechHub.Plugins
 
                     // The fan-status API is tried first and the cooler-settings API only when it
                     // yields null.
-                    value.FanSpeedPercent = GetCoolerInfoFromGetCoolerSettings(physicalGPUHandles[i]) ?? GetCoolerInfoFromClientFanCoolersGetStatus(physicalGPUHandles[i]);
+                    value.FanSpeedPercent = GetCoolerInfoFromClientFanCoolersGetStatus(physicalGPUHandles[i]) ?? GetCoolerInfoFromGetCoolerSettings(physicalGPUHandles[i]);
 
                     // Count is set to 3 to match the fixed sensor array that the marshaller passes
                     // in.
