@@ -78,8 +78,8 @@ namespace Torritix.TechHub.Plugins
                     break;
                 }
 
-                NvPhysicalGpuHandle[] physicalGpuHandles = new NvPhysicalGpuHandle[64];
-                status = _nvapi.NvAPI_GetPhysicalGPUsFromDisplay(nvDisplayHandle, physicalGpuHandles, out var pGpuCount);
+                NvPhysicalGpuHandle[] displayGpuHandles = new NvPhysicalGpuHandle[64];
+                status = _nvapi.NvAPI_GetPhysicalGPUsFromDisplay(nvDisplayHandle, displayGpuHandles, out var displayGpuCount);
                 if (status != NvStatus.OK)
                 {
                     _log.Debug($"{nameof(EnumerateHandles)} - NvAPI_GetPhysicalGPUsFromDisplay return status \"{status}\" with index: {i}");
@@ -88,12 +88,12 @@ namespace Torritix.TechHub.Plugins
                     continue;
                 }
 
-                for (int j = 0; j < pGpuCount; j++)
+                for (int j = 0; j < displayGpuCount; j++)
                 {
                     // When a card drives several displays, the first display found for it is kept.
-                    if (!displayHandles.ContainsKey(physicalGpuHandles[j]))
+                    if (!displayHandles.ContainsKey(displayGpuHandles[j]))
                     {
-                        displayHandles.Add(physicalGpuHandles[j], nvDisplayHandle);
+                        displayHandles.Add(displayGpuHandles[j], nvDisplayHandle);
                     }
                 }
             }
@@ -171,7 +171,7 @@ namespace Torritix.TechHub.Plugins
 
                     // Memory is read through the display handle, so a card with no attached
                     // display leaves the memory fields unset.
-                    if (displayHandles.TryGetValue(physicalGPUHandles[i], out var pGpuHandle))
+                    if (displayHandles.TryGetValue(physicalGPUHandles[i], out var displayHandle))
                     {
                         var nvDisplayDriverMemoryInfo = new NvDisplayDriverMemoryInfo
                         {
@@ -179,7 +179,7 @@ namespace Torritix.TechHub.Plugins
                             Values = new uint[5]
                         };
 
-                        if (_nvapi.NvAPI_GetDisplayDriverMemoryInfo != null && _nvapi.NvAPI_GetDisplayDriverMemoryInfo(pGpuHandle, ref nvDisplayDriverMemoryInfo) == NvStatus.OK)
+                        if (_nvapi.NvAPI_GetDisplayDriverMemoryInfo != null && _nvapi.NvAPI_GetDisplayDriverMemoryInfo(displayHandle, ref nvDisplayDriverMemoryInfo) == NvStatus.OK)
                         {
                             // The driver values are divided by 1024 to give MB, for example
                             // 8388608 becomes 8192.
@@ -281,9 +281,9 @@ namespace Torritix.TechHub.Plugins
                     // Seeds "GPU{i}" only the first time an index is seen, so a failed name read
                     // keeps the earlier name.
                     _cachedGpuName.TryAdd(i, $"GPU{i}");
-                    if (_nvapi.NvAPI_GPU_GetFullName(physicalGPUHandles[i], out var temp) == NvStatus.OK)
+                    if (_nvapi.NvAPI_GPU_GetFullName(physicalGPUHandles[i], out var fullName) == NvStatus.OK)
                     {
-                        _cachedGpuName[i] = temp;
+                        _cachedGpuName[i] = fullName;
                     }
 
                     var gpuName = _cachedGpuName[i];
@@ -321,9 +321,9 @@ namespace Torritix.TechHub.Plugins
                 for (int i = 0; i < physicalGpuCount; i++)
                 {
                     _cachedGpuName.TryAdd(i, $"GPU{i}");
-                    if (_nvapi.NvAPI_GPU_GetFullName(physicalGPUHandles[i], out var temp) == NvStatus.OK)
+                    if (_nvapi.NvAPI_GPU_GetFullName(physicalGPUHandles[i], out var fullName) == NvStatus.OK)
                     {
-                        _cachedGpuName[i] = temp;
+                        _cachedGpuName[i] = fullName;
                     }
 
                     var item = new NvidiaGraphicStaticInfo()
