@@ -192,14 +192,14 @@ namespace Torritix.TechHub.Plugins
                     {
                         Version = _nvapi.GpuClockFrequenciesVer,
                         ClockType = (uint)NvGpuClockFrequenciesClockType.BaseClock,
-                        FrequenctDomains = new NvGpuClockFrequenciesDomain[32]
+                        FrequencyDomains = new NvGpuClockFrequenciesDomain[32]
                     };
                     if (_nvapi.NvAPI_Gpu_GetAllClockFrequencies != null && _nvapi.NvAPI_Gpu_GetAllClockFrequencies(physicalGPUHandles[i], ref gpuClockFrequencies) == NvStatus.OK)
                     {
                         // The domain array is indexed by the public clock ID, so graphics reads
                         // slot 0 and memory reads slot 4.
-                        value.BaseGpuFrequencyInKhz = (uint)gpuClockFrequencies.FrequenctDomains[(int)NvGpuPublicClockId.ClockGraphics].Frequency;
-                        value.BaseMemoryFrequencyInKhz = (uint)gpuClockFrequencies.FrequenctDomains[(int)NvGpuPublicClockId.ClockMemory].Frequency;
+                        value.BaseGpuFrequencyInKhz = (uint)gpuClockFrequencies.FrequencyDomains[(int)NvGpuPublicClockId.ClockGraphics].Frequency;
+                        value.BaseMemoryFrequencyInKhz = (uint)gpuClockFrequencies.FrequencyDomains[(int)NvGpuPublicClockId.ClockMemory].Frequency;
                     }
 
                     var nvClocks = new NvClocks

@@ -32,7 +32,7 @@ namespace Torritix.TechHub.Plugins
         ClockUndefined = 0,
         ClockGraphics = 0,
         ClockMemory = 4,
-        ClockPRocessor = 7,
+        ClockProcessor = 7,
     }
 
     public enum NvGpuUtilizationDomainId
@@ -207,7 +207,7 @@ namespace Torritix.TechHub.Plugins
         public uint Version;
         public uint ClockType;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public NvGpuClockFrequenciesDomain[] FrequenctDomains;
+        public NvGpuClockFrequenciesDomain[] FrequencyDomains;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
