@@ -226,10 +226,10 @@ namespace Torritix.TechHub.Plugins
                     {
                         // A domain the driver marks as not present is reported as 0 percent, not
                         // left unset.
-                        value.GpuUtilization = (uint)(nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Percentage : 0);
-                        value.MemUtilization = (uint)(nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Percentage : 0);
-                        value.EngineUtilization = (uint)(nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Percentage : 0);
-                        value.BusUtilization = (uint)(nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Percentage : 0);
+                        value.GpuUtilization = nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Percentage : 0;
+                        value.MemUtilization = nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Percentage : 0;
+                        value.EngineUtilization = nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Percentage : 0;
+                        value.BusUtilization = nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Present ? nvDynamicPstatesInfoEx.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Percentage : 0;
                     }
                     else if (_nvapi.NvAPI_GPU_GetDynamicPstatesInfo != null)
                     {
@@ -243,10 +243,10 @@ namespace Torritix.TechHub.Plugins
                         };
                         if (_nvapi.NvAPI_GPU_GetDynamicPstatesInfo(physicalGPUHandles[i], ref nvDynamicPstatesInfo) == NvStatus.OK)
                         {
-                            value.GpuUtilization = (uint)(nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Percentage : 0);
-                            value.MemUtilization = (uint)(nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Percentage : 0);
-                            value.EngineUtilization = (uint)(nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Percentage : 0);
-                            value.BusUtilization = (uint)(nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Percentage : 0);
+                            value.GpuUtilization = nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Graphics].Percentage : 0;
+                            value.MemUtilization = nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.FrameBuffer].Percentage : 0;
+                            value.EngineUtilization = nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.VideoEngine].Percentage : 0;
+                            value.BusUtilization = nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Present ? nvDynamicPstatesInfo.UtilizationDomains[(int)NvGpuUtilizationDomainId.Bus].Percentage : 0;
                         }
                     }
 
@@ -286,11 +286,9 @@ namespace Torritix.TechHub.Plugins
                         _cachedGpuName[i] = fullName;
                     }
 
-                    var gpuName = _cachedGpuName[i];
-
                     var instanceData = new NvidiaGraphicDynamicInfoEx()
                     {
-                        InstanceId = $"DiscreteGraphics_{GetNvidiaPnPDeviceIdOrDefault(gpuName, $"GPU{i}")}",
+                        InstanceId = $"DiscreteGraphics_{GetNvidiaPnPDeviceIdOrDefault(_cachedGpuName[i], $"GPU{i}")}",
                         CollectionTime = DateTimeOffset.UtcNow,
                         DynamicInfo = value,
                     };
